@@ -14,7 +14,7 @@ namespace BeldeNix
         {
             Location = new Point(16, 8), AutoSize = true, Font = new Font(SystemFonts.MessageBoxFont, FontStyle.Bold),
         };
-        readonly Label _text = new Label { Location = new Point(16, 30), Size = new Size(300, 36) };
+        readonly Label _text = new Label { Location = new Point(16, 30), Width = 300 };
         readonly Timer _autoClose = new Timer();
 
         public ToastWindow()
@@ -25,7 +25,7 @@ namespace BeldeNix
             StartPosition = FormStartPosition.Manual;
             BackColor = SystemColors.Info;
             ForeColor = SystemColors.InfoText;
-            Size = new Size(330, 72);
+            Width = 330;
             Controls.AddRange(new Control[] { _mark, _heading, _text });
             // A toast that ends is only hidden, so the same window serves the next one.
             _autoClose.Tick += (s, e) => { _autoClose.Stop(); Hide(); };
@@ -40,6 +40,10 @@ namespace BeldeNix
             _heading.Text = appName;
             _text.Text = text;
             _mark.BackColor = _kindColours[(int)kind];
+            // A long text, such as a launch error, makes the window taller.
+            _text.Height = TextRenderer.MeasureText(text, _text.Font, new Size(_text.Width, 0),
+                TextFormatFlags.WordBreak).Height;
+            Height = _text.Bottom + 12;
             Rectangle area = Screen.PrimaryScreen.WorkingArea;
             Location = new Point(area.Right - Width - 12, area.Bottom - Height - 12);
             if (!Visible) Show();
