@@ -20,10 +20,11 @@ namespace BeldeNix
             var tools = new System.Collections.Generic.List<Tool>();
             string[] files = System.IO.Directory.GetFiles(dir, "*.exe");
             Array.Sort(files, StringComparer.OrdinalIgnoreCase);
+            string launcher = System.IO.Path.GetFullPath(self);
             foreach (var exe in files)
             {
                 // The launcher itself is never run.
-                if (string.Equals(exe, System.IO.Path.GetFullPath(self), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(exe, launcher, StringComparison.OrdinalIgnoreCase))
                     continue;
                 var tool = Describe(exe);
                 if (tool != null) tools.Add(tool);
