@@ -211,8 +211,7 @@ namespace BeldeNix
                         _menuImages.Add(img);
                         item.Image = img;
                     }
-                    var captured = t;
-                    item.Click += (s, e) => Launch(captured);
+                    item.Click += (s, e) => Launch(t);
                     _menu.Items.Add(item);
                 }
             }
